@@ -23,7 +23,9 @@ namespace PrileNix
         public const string VERSION = "1.8";
         public const string APP     = "PrileNix";
         public const string NAME    = "PRISAVIO Pass";
-        public const string BASE    = "https://pass-relay.example/pass/";
+        // 주소는 환경 변수로 바꿀 수 있어요 (PRILENIX_BASE, PRILENIX_DOWNLOADS)
+        public static readonly string BASE = Environment.GetEnvironmentVariable("PRILENIX_BASE") ?? "https://pass-relay.example/pass/";
+        public static readonly string DOWNLOADS = Environment.GetEnvironmentVariable("PRILENIX_DOWNLOADS") ?? "https://downloads.example/pass/";
         public static string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PrileNix");
         public static string Exe = Path.Combine(Dir, "PrileNix.exe");
 
@@ -436,7 +438,7 @@ namespace PrileNix
     // ===== 연결 코드로 맥과 이어지는 통로 =====
     static class Net
     {
-        static string U(string f) { return "https://pass-relay.example/pass/w.php?c=" + Uri.EscapeDataString(Cfg.Code) + "&f=" + f; }
+        static string U(string f) { return Program.BASE + "w.php?c=" + Uri.EscapeDataString(Cfg.Code) + "&f=" + f; }
         // 사본을 받아요 — 바뀌지 않았으면 null
         public static byte[] FetchSnap(bool force)
         {

@@ -619,7 +619,7 @@ namespace PrileNix
         {
             try
             {
-                string v = Net.Get("https://downloads.example/pass/win.txt?t=" + DateTime.UtcNow.Ticks).Trim();
+                string v = Net.Get(Program.DOWNLOADS + "win.txt?t=" + DateTime.UtcNow.Ticks).Trim();
                 if (v != string.Empty && v != "1.8" && IsNewer(v, "1.8"))
                 {
                     newVer = v;
@@ -643,7 +643,7 @@ namespace PrileNix
                 {
                     string tmp = Path.Combine(Path.GetTempPath(), "PrileNix-Setup.exe");
                     using (var wc = new System.Net.WebClient())
-                        wc.DownloadFile("https://downloads.example/pass/PrileNix-Setup.exe?v=" + newVer, tmp);
+                        wc.DownloadFile(Program.DOWNLOADS + "PrileNix-Setup.exe?v=" + newVer, tmp);
                     Process.Start(tmp, "/update");
                 }
                 catch (Exception ex)
