@@ -9,7 +9,7 @@ internal static class Setup {
     const string RUN="Software\\Microsoft\\Windows\\CurrentVersion\\Run";
     const string UNINST="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\PrileNix";
     public const string HostName="com.bratavan.prilenix";
-    public const string ExtId="dopekmabdcfamnkoodjdaboagckhmljg";
+    public const string ExtId="pdpjdiniidnijgflcgkcoidngdhmpkhg";
     public static string ExtDir { get { return Path.Combine(Program.Dir,"chrome-extension"); } }
 
     static string Lnk(Environment.SpecialFolder f) { return Path.Combine(Environment.GetFolderPath(f),"PRISAVIO Pass.lnk"); }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using PrileNix;
@@ -27,7 +26,7 @@ public sealed class App : IDisposable
         Environment.SetEnvironmentVariable("USER32_TYPED", Path.Combine(Root, "typed.txt"));
         int port = new Uri(Program.BASE).Port;
         relay = Process.Start(new ProcessStartInfo("node", $"\"{Path.Combine(Repo, "stubs/relay.js")}\" serve \"{Relay}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true });
-        Until(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch { return false; } });
+        Assert.StartsWith("relay on", relay.StandardOutput.ReadLine()); // null when the port is taken
         var t = new Thread(() => { Tray = new Tray("/first"); Application.Run(Tray); }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA); t.Start();
         Until(() => Tray != null && Tray.Main != null && Tray.Main.IsHandleCreated);

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using PrileNix;
@@ -18,12 +19,23 @@ public class TrayTests
     }
 
     [Fact]
-    public void InstallPutsFilesInPlaceAndSetsAutostart()
+    public void InstallFromAnotherFolderPutsFilesInPlaceAndStartsTheInstalledCopy()
     {
-        Setup.Install(typeof(Program).Assembly.Location);
-        foreach (var f in new[] { "PrileNix.exe", "ui/index.html", "chrome-extension/manifest.json", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll" })
-            Assert.True(File.Exists(Path.Combine(Program.Dir, f)), f);
-        Assert.True(Setup.AutoStart());
+        // run as a user runs it: the exe from the build folder installs itself and starts the installed copy
+        var home = Path.Combine(App.Root, "install");
+        var psi = new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\"") { UseShellExecute = false };
+        psi.EnvironmentVariables["XDG_DATA_HOME"] = home;
+        var p = Process.Start(psi);
+        Assert.True(p.WaitForExit(60000));
+        var dir = Path.Combine(home, "PrileNix");
+        try
+        {
+            foreach (var f in new[] { "PrileNix.exe", "ui/index.html", "chrome-extension/manifest.json", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll" })
+                Assert.True(File.Exists(Path.Combine(dir, f)), f);
+            App.Until(() => File.Exists(Path.Combine(dir, "log.txt")) && File.ReadAllText(Path.Combine(dir, "log.txt")).Contains("/first"));
+            Assert.True(Setup.AutoStart());
+        }
+        finally { Process.Start("pkill", "-f \"" + dir + "\"").WaitForExit(); }
     }
 
     [Fact]
