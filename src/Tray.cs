@@ -475,9 +475,9 @@ namespace PrileNix
             {
                 // Use the requested code only if unlocking succeeds.
                 string err = string.Empty;
+                string oldCode = Cfg.Code; // put back if unlocking fails
                 try
                 {
-                    string oldCode = Cfg.Code; // put back if unlocking fails
                     Cfg.Code = code; Cfg.Etag = string.Empty;
                     byte[] snap = Net.FetchSnap(true);
                     if (snap == null || !Crypt.Unlock(pw, snap))
@@ -486,7 +486,7 @@ namespace PrileNix
                     }
                     else { File.WriteAllBytes(Store.SnapFile, snap); Cfg.Save(); }
                 }
-                catch (Exception ex) { err = ex.Message; }
+                catch (Exception ex) { Cfg.Code = oldCode; err = ex.Message; }
                 Ui(() =>
                 {
                     if (err == string.Empty && Store.Load())

@@ -48,7 +48,9 @@ public sealed class App : IDisposable
 
     public void Ui(Action a) { Tray.Main.Invoke(a); }
     public T Ui<T>(Func<T> f) { return (T)Tray.Main.Invoke(f); }
-    internal void On(string json, WebForm from = null) { Ui(() => Tray.OnPage(from ?? Tray.Main, json)); }
+    // a page message: JSON text, or an object serialized as the page would send it
+    internal void On(object msg, WebForm from = null) { Ui(() => Tray.OnPage(from ?? Tray.Main, msg as string ?? Store.J.Serialize(msg))); }
+    public static Dictionary<string, object> Ask(object msg) { return (Dictionary<string, object>)Host.Handle(Store.J.Deserialize<Dictionary<string, object>>(Store.J.Serialize(msg))); }
 
     // what the program posted to a page, as the WebView2 stand-in shows it
     internal List<Dictionary<string, object>> Posted(WebForm f = null)
@@ -80,15 +82,19 @@ public sealed class App : IDisposable
         return "{\"id\":\"" + id + "\",\"vault\":\"" + vault + "\",\"kind\":\"login\",\"title\":\"" + title + "\",\"username\":\"" + user + "\",\"password\":\"" + pw +
             "\",\"totp\":\"JBSWY3DPEHPK3PXP\",\"notes\":\"\",\"urls\":[\"" + url + "\"],\"fav\":false,\"archived\":false,\"trashed\":false,\"fields\":[],\"files\":[]}";
     }
+    public string Setup(string code, string pw)
+    {
+        On(new { t = "setup", code, pw });
+        Until(() => Ui(() => !Tray.Error.StartsWith("확인하는 중")));
+        return Tray.Error;
+    }
     public static List<string> Inbox(string code, string pw) { return Node("inbox", Relay, code, pw).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList(); }
 
     // a code with one login published, connected from the page
     public void Connect(string code, string pw = "맥비번1", params string[] items)
     {
         Publish(code, pw, items.Length > 0 ? items : new[] { Login("i1", "Example", "jisu", "pw1", "https://example.com/login") });
-        On("{\"t\":\"setup\",\"code\":\"" + code + "\",\"pw\":\"" + pw + "\"}");
-        Until(() => Ui(() => !Tray.Error.StartsWith("확인하는 중")));
-        Assert.Equal("", Tray.Error);
+        Assert.Equal("", Setup(code, pw));
         Assert.Equal("ok", Tray.State);
     }
 }
