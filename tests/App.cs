@@ -27,8 +27,17 @@ public sealed class App : IDisposable
         int port = new Uri(Program.BASE).Port;
         relay = Process.Start(new ProcessStartInfo("node", $"\"{Path.Combine(Repo, "stubs/relay.js")}\" serve \"{Relay}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true });
         Assert.StartsWith("relay on", relay.StandardOutput.ReadLine()); // null when the port is taken
-        var t = new Thread(() => { Tray = new Tray("/first"); Application.Run(Tray); }) { IsBackground = true };
-        t.SetApartmentState(ApartmentState.STA); t.Start();
+        Start();
+        FirstData = Last("data");
+    }
+
+    public Thread Loop;
+    public Dictionary<string, object> FirstData;
+    public void Start()
+    {
+        Tray = null;
+        Loop = new Thread(() => { Tray = new Tray("/first"); Application.Run(Tray); }) { IsBackground = true };
+        Loop.SetApartmentState(ApartmentState.STA); Loop.Start();
         Until(() => Tray != null && Tray.Main != null && Tray.Main.IsHandleCreated);
         On("{\"t\":\"ready\"}"); // as the page does on load
     }

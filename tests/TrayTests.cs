@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using PrileNix;
 using Xunit;
 
@@ -13,8 +15,7 @@ public class TrayTests
     [Fact]
     public void TrayStartsAndPostsSetupData()
     {
-        var first = app.Posted().First(m => Store.S(m, "t") == "data");
-        Assert.Equal("setup", first["state"]);
+        Assert.Equal("setup", app.FirstData["state"]);
         Assert.True(app.Ui(() => app.Tray.Main.Visible));
     }
 
@@ -50,5 +51,14 @@ public class TrayTests
         app.On("{\"t\":\"fill\",\"id\":\"i1\"}", app.Tray.Quick);
         App.Until(() => File.Exists(typed) && File.ReadAllText(typed) == "jisu\tpw1");
         Assert.False(app.Ui(() => app.Tray.Quick.Visible));
+    }
+
+    [Fact]
+    public void QuitFromTheTrayMenuEndsTheTray()
+    {
+        var ni = (NotifyIcon)typeof(Tray).GetField("ni", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Tray);
+        app.Ui(() => ni.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "끝내기").PerformClick());
+        Assert.True(app.Loop.Join(10000));
+        app.Start(); // a fresh tray for the other tests
     }
 }
