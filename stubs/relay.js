@@ -50,7 +50,7 @@ function serve(dir, port) {
     req.on('end', () => {
       if (u.pathname !== '/pass/w.php') {
         const file = path.join(dir, path.normalize(decodeURIComponent(u.pathname.replace(/^\/pass\//, ''))).replace(/^(\.\.[\/\\])+/, ''));
-        if (!u.pathname.startsWith('/pass/') || !fs.existsSync(file) || !fs.statSync(file).isFile()) return send(404, 'not found');
+        if (!u.pathname.startsWith('/pass/') || file.startsWith(path.join(dir, 'codes')) || !fs.existsSync(file) || !fs.statSync(file).isFile()) return send(404, 'not found');
         return send(200, fs.readFileSync(file), { 'Content-Type': 'application/octet-stream' });
       }
       if (!safe(code) || !fs.existsSync(codeDir(dir, code))) return send(403, 'unknown code');
