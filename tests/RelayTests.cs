@@ -21,6 +21,7 @@ public class RelayTests
         Assert.Contains(Store.Items, e => e.Id == "i1" && e.Owner == "지수");
         Assert.True(File.Exists(Path.Combine(Program.Dir, "keys.dat")));
         Assert.Equal("ok", app.Last("data")["state"]);
+        Assert.Contains("\"id\":\"i1\"", Store.J.Serialize(app.Last("data")["items"])); // what the page shows
     }
 
     [Fact]
