@@ -51,8 +51,8 @@ namespace PrileNix
             ni = new NotifyIcon { Icon = AppIcon, Text = "PRISAVIO Pass", Visible = true };
             ni.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) ShowMain(); };
             ni.BalloonTipClicked += (s, e) => { if (newVer != string.Empty) UpdateNow(); else ShowMain(); };
-            BuildMenu();
             if (Crypt.LoadKeys() && Cfg.Code != string.Empty && Store.Load()) State = "ok";
+            BuildMenu();
 
             // Start locked when auto-lock is on; never before the setup has finished.
             if (Cfg.AutoLock > 0 && State == "ok") Lock();

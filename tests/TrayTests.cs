@@ -11,6 +11,7 @@ public class TrayTests
 {
     readonly App app;
     public TrayTests(App app) { this.app = app; }
+    NotifyIcon TrayIcon { get { return (NotifyIcon)typeof(Tray).GetField("ni", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Tray); } }
 
     [Fact]
     public void TrayStartsAndPostsSetupData()
@@ -54,11 +55,15 @@ public class TrayTests
     }
 
     [Fact]
-    public void QuitFromTheTrayMenuEndsTheTray()
+    public void QuitFromTheTrayMenuEndsTheTrayAndAConnectedStartShowsTheFillSubmenu()
     {
-        var ni = (NotifyIcon)typeof(Tray).GetField("ni", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Tray);
-        app.Ui(() => ni.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "끝내기").PerformClick());
+        app.Connect("menu");
+        app.Ui(() => TrayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "끝내기").PerformClick());
         Assert.True(app.Loop.Join(10000));
-        app.Start(); // a fresh tray for the other tests
+        Store.VaultNames.Clear(); // as a new process starts
+        app.Start(); // connected, as the installed copy starts again; a fresh tray for the other tests
+        var names = app.Ui(() => TrayIcon.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "자동 채우기")
+            .DropDownItems.Cast<ToolStripMenuItem>().Select(i => i.Text + (i.Checked ? " ✓" : "")).ToList());
+        Assert.Equal(new[] { "지수 ✓", "민호" }, names);
     }
 }
