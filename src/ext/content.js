@@ -71,7 +71,11 @@
     const text = document.createElement('span');
     text.style.flex = '1';
     text.textContent = res.state === 'update' ? `PRISAVIO Pass: ${p.host} 의 바뀐 비밀번호를 저장할까요?` : `PRISAVIO Pass: ${p.host} 로그인을 저장할까요?`;
-    bar.append(text, btn('저장', () => ask({ action: 'save', host: p.host, username: p.username, password: p.password, title: p.title })), btn('아니요', () => {}));
+    const save = async () => { // 저장하지 못하면 그 까닭을 바에 다시 보여요
+      const r = await ask({ action: 'save', host: p.host, username: p.username, password: p.password, title: p.title });
+      if (!r.ok) { text.textContent = r.error || 'PRISAVIO Pass: 저장하지 못했어요'; document.body.append(bar); }
+    };
+    bar.append(text, btn('저장', save), btn('아니요', () => {}));
     document.body.append(bar);
   };
   document.addEventListener('submit', e => {

@@ -1,11 +1,13 @@
 // 이 탭의 로그인을 보이고, 검색하고, 채우거나 복사해요
 const ask = msg => new Promise(ok => chrome.runtime.sendMessage(msg, r => ok(chrome.runtime.lastError ? { ok: false, error: chrome.runtime.lastError.message } : r)));
 const q = document.getElementById('q'), list = document.getElementById('list'), err = document.getElementById('err');
-let tab = null;
+let tab = null, asked = 0;
 
 function button(text, f) { const b = document.createElement('button'); b.textContent = text; b.addEventListener('click', f); return b; }
 function copy(text) { navigator.clipboard.writeText(text).then(() => { err.textContent = '복사했어요'; }); }
 
+// 마지막으로 물은 것의 답만 보여요
+async function showLatest(msg) { const n = ++asked, res = await ask(msg); if (n === asked) show(res); }
 function show(res) {
   list.textContent = '';
   err.textContent = res.ok ? (res.items.length ? '' : '맞는 항목이 없어요') : res.error || '열지 못했어요';
@@ -25,9 +27,9 @@ function show(res) {
   }
 }
 
-chrome.tabs.query({ active: true, currentWindow: true }, async tabs => {
+chrome.tabs.query({ active: true, currentWindow: true }, tabs => {
   tab = tabs[0] || { url: '' };
-  show(await ask({ action: 'list', url: tab.url || '' }));
+  showLatest({ action: 'list', url: tab.url || '' });
 });
-q.addEventListener('input', async () => show(await ask(q.value ? { action: 'search', q: q.value } : { action: 'list', url: tab.url || '' })));
+q.addEventListener('input', () => showLatest(q.value ? { action: 'search', q: q.value } : { action: 'list', url: tab.url || '' }));
 q.focus();
