@@ -16,6 +16,7 @@ namespace PrileNix
     internal class Tray : ApplicationContext
     {
         static readonly Dictionary<string, List<object>> attached = new Dictionary<string, List<object>>();
+        static readonly object madeFile = new object(); // made.dat is read, changed and written back under this
 
         public static Tray I;
         public CoreWebView2Environment Env;
@@ -27,6 +28,7 @@ namespace PrileNix
         volatile bool running = true;
         public bool Quitting;
         readonly AutoResetEvent wake = new AutoResetEvent(false);
+        readonly object connecting = new object(); // no sync runs while Connect tries a code
 
         public string State = "setup";   // setup / needpw / ok
         public string Error = string.Empty;
@@ -188,7 +190,7 @@ namespace PrileNix
             {
                 if (Cfg.Code != string.Empty && Crypt.Enc != null)
                 {
-                    if ((DateTime.Now - lastSync).TotalSeconds >= 60)
+                    if ((DateTime.Now - lastSync).TotalSeconds >= 60) lock (connecting)
                     {
                         lastSync = DateTime.Now;
                         try
@@ -234,6 +236,7 @@ namespace PrileNix
             if (ps.Count != n) Store.SavePending(ps);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] // one at a time: nothing is sent twice
         void RetryPending()
         {
             var all = Store.Made();
@@ -245,8 +248,12 @@ namespace PrileNix
                 var entries = pending.Select(x => (object)x.Where(kv => kv.Key != "sent").ToDictionary(kv => kv.Key, kv => kv.Value)).ToList();
                 Net.PostInbox(Crypt.Seal(System.Text.Encoding.UTF8.GetBytes(Store.J.Serialize(
                     new Dictionary<string, object> { { "items", entries } }))));
-                foreach (var m in pending) m["sent"] = "1";
-                Store.SaveMade(all);
+                lock (madeFile)
+                {
+                    all = Store.Made(); // read again: an item made meanwhile stays
+                    foreach (var m in all) if (pending.Any(x => Store.S(x, "id") == Store.S(m, "id"))) m["sent"] = "1";
+                    Store.SaveMade(all);
+                }
             }
             catch (Exception ex) { Program.Log("새 항목 보내기 실패 (다음에 다시): " + ex.Message); }
         }
@@ -342,9 +349,12 @@ namespace PrileNix
             if (item == null || Store.S(item, "title").Trim() == string.Empty) return;
             string id = Guid.NewGuid().ToString().ToUpperInvariant();
             item["id"] = id;
-            var made = Store.Made();
-            made.Add(item);
-            Store.SaveMade(made);
+            lock (madeFile)
+            {
+                var made = Store.Made();
+                made.Add(item);
+                Store.SaveMade(made);
+            }
             Store.Load();              // reflect it right away
             Push();
             from.Post(Store.J.Serialize(new Dictionary<string, object> { { "t", "made" }, { "id", id } }));
@@ -441,7 +451,8 @@ namespace PrileNix
                 case "copy":
                     Copy(Store.S(m, "text")); break;
                 case "open":
-                    try { Process.Start(Store.S(m, "url")); } catch { }
+                    // only web addresses: an item's URL comes from the synced vault and could name a program or a file
+                    try { Uri u; if (Uri.TryCreate(Store.S(m, "url"), UriKind.Absolute, out u) && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps)) Process.Start(u.AbsoluteUri); } catch { }
                     break;
                 case "me": SetMe(Store.S(m, "name")); break;
                 case "fillOnLoad": Cfg.FillOnLoad = Store.B(m, "on"); Cfg.Save(); break;
@@ -475,18 +486,20 @@ namespace PrileNix
             {
                 // Use the requested code only if unlocking succeeds.
                 string err = string.Empty;
-                string oldCode = Cfg.Code; // put back if unlocking fails
+                Monitor.Enter(connecting); // until Exit below, Cfg.Code may hold a code not verified yet
+                string oldCode = Cfg.Code, oldEtag = Cfg.Etag; // put back if unlocking fails
                 try
                 {
                     Cfg.Code = code; Cfg.Etag = string.Empty;
                     byte[] snap = Net.FetchSnap(true);
                     if (snap == null || !Crypt.Unlock(pw, snap))
                     {
-                        Cfg.Code = oldCode; err = "비밀번호가 맞지 않아요";
+                        Cfg.Code = oldCode; Cfg.Etag = oldEtag; Cfg.Save(); err = "비밀번호가 맞지 않아요"; // FetchSnap had saved the new code
                     }
                     else { File.WriteAllBytes(Store.SnapFile, snap); Cfg.Save(); }
                 }
-                catch (Exception ex) { Cfg.Code = oldCode; err = ex.Message; }
+                catch (Exception ex) { Cfg.Code = oldCode; Cfg.Etag = oldEtag; err = ex.Message; }
+                Monitor.Exit(connecting);
                 Ui(() =>
                 {
                     if (err == string.Empty && Store.Load())

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using PrileNix;
 using Xunit;
@@ -52,6 +54,18 @@ public class PageTests
         Assert.Equal("setup", app.Last("data")["state"]);
         Cfg.Load();
         Assert.Equal("", Cfg.Code);
+    }
+
+    [Fact]
+    public void OpenStartsNoProgramNamedByAnItemUrl()
+    {
+        var ran = Path.Combine(App.Root, "opened.txt");
+        var script = Path.Combine(App.Root, "open.sh");
+        File.WriteAllText(script, "#!/bin/sh\necho ran > \"" + ran + "\"\n");
+        Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
+        app.On(new { t = "open", url = script });
+        Thread.Sleep(1000);
+        Assert.False(File.Exists(ran));
     }
 
     [Fact]

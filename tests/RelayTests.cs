@@ -1,7 +1,9 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using PrileNix;
 using Xunit;
 
@@ -28,10 +30,21 @@ public class RelayTests
     public void ConnectErrorsKeepTheOldCode()
     {
         app.Connect("conn2");
+        Synced(); // no timed sync for a minute
+        var etag = Cfg.Etag;
         Assert.Equal("비밀번호가 맞지 않아요", app.Setup("conn2", "틀린비번"));
         Assert.Equal("연결 코드가 맞지 않아요", app.Setup("nosuchcode", Pw));
         Directory.CreateDirectory(Path.Combine(App.Relay, "codes", "empty"));
         Assert.Equal("맥에서 아직 보낸 게 없어요 (맥 앱 설정 › 윈도우)", app.Setup("empty", Pw));
+        App.Publish("conn3", Pw);
+        int n = app.Posted().Count;
+        new Thread(() => { Thread.Sleep(300); app.On(new { t = "sync" }); }).Start(); // a sync while the new code is tried
+        app.Setup("conn3", "틀린비번");
+        App.Until(() => app.Posted().Skip(n).Any(m => Store.S(m, "error") == "비밀번호가 맞지 않아요"));
+        Assert.DoesNotContain(app.Posted().Skip(n), m => Store.S(m, "code") == "conn3");
+        Assert.Equal("conn2", Cfg.Code);
+        Assert.Equal(etag, Cfg.Etag);
+        Cfg.Load(); // as settings.dat holds them
         Assert.Equal("conn2", Cfg.Code);
     }
 
@@ -72,21 +85,26 @@ public class RelayTests
     }
 
     [Fact]
-    public void CreatedItemWithAFileIsShownAndSentOnce()
+    public void CreatedItemsWithAFileAreShownKeptAndSentOnce()
     {
         app.Connect("made");
         var fid = Guid.NewGuid().ToString().ToUpperInvariant();
         app.On(new { t = "addfile", id = fid, name = "a.txt", b64 = Convert.ToBase64String(new byte[] { 104, 105 }), attach = "" });
         App.Until(() => app.Last("fileadded")?["id"] as string == fid);
+        Process.Start("pkill", "-STOP -f \"" + App.Relay + "\"").WaitForExit(); // the relay answers late: the first send is still out when the second item is made
         app.On(new { t = "create", item = new { title = "Made here", vault = "v1", kind = "login", username = "mu", password = "mp", urls = new[] { "https://made.example" },
             extra = new[] { new { name = "PIN", value = "9" } }, files = new[] { new { id = fid, name = "a.txt", size = 2 } } } });
         var id = (string)app.Last("made")["id"];
+        app.On(new { t = "create", item = new { title = "Made later", vault = "v1", kind = "login" } });
+        var later = (string)app.Last("made")["id"];
+        Thread.Sleep(1000);
+        Process.Start("pkill", "-CONT -f \"" + App.Relay + "\"").WaitForExit();
         Assert.Contains(Store.Items, e => e.Id == id && e.Title == "Made here");
-        App.Until(() => Store.Made().All(x => Store.S(x, "sent") == "1"));
+        App.Until(() => Store.Made().Count == 2 && Store.Made().All(x => Store.S(x, "sent") == "1"));
         Synced();
         var letters = App.Inbox("made", Pw).Where(l => l.Contains("\"items\"")).ToList();
-        Assert.Single(letters);
-        Assert.Contains(id, letters[0]);
+        Assert.Single(letters, l => l.Contains(id));
+        Assert.Single(letters, l => l.Contains(later));
         Assert.Equal("hi", App.Node("open-file", App.Relay, "made", Pw, fid));
     }
 
