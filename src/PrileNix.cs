@@ -461,13 +461,16 @@ namespace PrileNix
             }
             catch (WebException e)
             {
-                var r = e.Response as HttpWebResponse;
                 // Not Modified is reported as null. Forbidden and Not Found become readable
-                // errors, and anything else is rethrown.
-                if (r != null && r.StatusCode == HttpStatusCode.NotModified) return null;
-                if (r != null && r.StatusCode == HttpStatusCode.Forbidden) throw new Exception("연결 코드가 맞지 않아요");
-                if (r != null && r.StatusCode == HttpStatusCode.NotFound) throw new Exception("맥에서 아직 보낸 게 없어요 (맥 앱 설정 › 윈도우)");
-                throw;
+                // errors, and anything else is rethrown. The response is disposed either way, so
+                // its connection goes back to the pool.
+                using (var r = e.Response as HttpWebResponse)
+                {
+                    if (r != null && r.StatusCode == HttpStatusCode.NotModified) return null;
+                    if (r != null && r.StatusCode == HttpStatusCode.Forbidden) throw new Exception("연결 코드가 맞지 않아요");
+                    if (r != null && r.StatusCode == HttpStatusCode.NotFound) throw new Exception("맥에서 아직 보낸 게 없어요 (맥 앱 설정 › 윈도우)");
+                    throw;
+                }
             }
         }
         // 맥에 보낼 편지 — 맥 주소를 쓰지 않고 갈무리집을 거쳐요

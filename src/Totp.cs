@@ -12,7 +12,7 @@ internal static class Totp {
                 var qs=s.Substring(s.IndexOf('?')+1).Split('&');
                 secret=string.Empty;
                 foreach(var p in qs) {
-                    var kv=p.Split('=');
+                    var kv=p.Split(new[]{'='},2);
                     if(kv.Length!=2) continue;
                     if(kv[0]=="secret") secret=Uri.UnescapeDataString(kv[1]);
                     else if(kv[0]=="digits") int.TryParse(kv[1],out digits);

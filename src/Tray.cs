@@ -564,7 +564,7 @@ namespace PrileNix
                 }
                 catch (System.Net.WebException fe)
                 {
-                    var r = fe.Response as System.Net.HttpWebResponse;
+                    using (var r = fe.Response as System.Net.HttpWebResponse)
                     err = r != null && r.StatusCode == System.Net.HttpStatusCode.NotFound ? "아직 안 올라왔어요 (아이폰 · 맥 앱을 한 번 열면 올라가요)" : fe.Message;
                 }
                 catch (Exception ex) { err = ex.Message; }
