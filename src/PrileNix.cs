@@ -121,7 +121,7 @@ namespace PrileNix
             // A missing or undecryptable file leaves every setting at its default.
             try
             {
-                var pairs = Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(F), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+                var pairs = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(F), null, DataProtectionScope.CurrentUser));
                 foreach (var ln in pairs.Split('\n'))
                 {
                     // Each line is split at its first '=', so values may contain '='. Lines
@@ -146,7 +146,7 @@ namespace PrileNix
             {
                 Directory.CreateDirectory(Program.Dir);
                 var s = "code=" + Code + "\nme=" + Me + "\netag=" + Etag + "\nmain=" + MainRect + "\nfill=" + (FillOnLoad ? "1" : "0") + "\nshowpw=" + (ShowPw ? "1" : "0") + "\nlock=" + AutoLock + "\n";
-                File.WriteAllBytes(F, System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(s), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+                File.WriteAllBytes(F, ProtectedData.Protect(Encoding.UTF8.GetBytes(s), null, DataProtectionScope.CurrentUser));
             }
             catch { }
         }
@@ -165,7 +165,7 @@ namespace PrileNix
         {
             try
             {
-                var k = System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(KeyFile), null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                var k = ProtectedData.Unprotect(File.ReadAllBytes(KeyFile), null, DataProtectionScope.CurrentUser);
                 // 80 = salt 16 + encryption key 32 + MAC key 32, in the same order SaveKeys writes
                 // them. Any other length counts as no keys.
                 if (k.Length != 80) return false;
@@ -177,7 +177,7 @@ namespace PrileNix
         public static void SaveKeys()
         {
             Directory.CreateDirectory(Program.Dir);
-            File.WriteAllBytes(KeyFile, System.Security.Cryptography.ProtectedData.Protect(Salt.Concat(Enc).Concat(Mac).ToArray(), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+            File.WriteAllBytes(KeyFile, ProtectedData.Protect(Salt.Concat(Enc).Concat(Mac).ToArray(), null, DataProtectionScope.CurrentUser));
         }
         public static void Forget() { Mac = Enc = Salt = null; try { File.Delete(KeyFile); } catch { } }
         // 만든 키로 사본을 풀 수 있는지 보기 — 이때만 맥의 암호가 필요해요
@@ -361,12 +361,12 @@ namespace PrileNix
         static string OpsFile { get { return Path.Combine(Program.Dir, "ops.dat"); } }
         public static List<Dictionary<string, object>> Ops()
         {
-            try { return J.Deserialize<List<Dictionary<string, object>>>(Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(OpsFile), null, System.Security.Cryptography.DataProtectionScope.CurrentUser))) ?? new List<Dictionary<string, object>>(); }
+            try { return J.Deserialize<List<Dictionary<string, object>>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(OpsFile), null, DataProtectionScope.CurrentUser))) ?? new List<Dictionary<string, object>>(); }
             catch { return new List<Dictionary<string, object>>(); }
         }
         public static void SaveOps(List<Dictionary<string, object>> l)
         {
-            try { File.WriteAllBytes(OpsFile, System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(J.Serialize(l)), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)); } catch { }
+            try { File.WriteAllBytes(OpsFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(J.Serialize(l)), null, DataProtectionScope.CurrentUser)); } catch { }
         }
         public static void Apply(List<Entry> list, Dictionary<string, object> o)
         {
@@ -388,19 +388,19 @@ namespace PrileNix
         // 아직 맥으로 보내지 않은 항목 — 같은 곳·같은 아이디의 로그인은 암호만 바꿔요
         public static List<Dictionary<string, object>> Pending()
         {
-            try { return J.Deserialize<List<Dictionary<string, object>>>(Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(PendingFile), null, System.Security.Cryptography.DataProtectionScope.CurrentUser))) ?? new List<Dictionary<string, object>>(); }
+            try { return J.Deserialize<List<Dictionary<string, object>>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(PendingFile), null, DataProtectionScope.CurrentUser))) ?? new List<Dictionary<string, object>>(); }
             catch { return new List<Dictionary<string, object>>(); }
         }
         // 이 PC 가 만든 항목 — 보낼 때 모양을 그대로 담아 둬야 그 뒤에도 잃지 않아요
         static string MadeFile { get { return Path.Combine(Program.Dir, "made.dat"); } }
         public static List<Dictionary<string, object>> Made()
         {
-            try { return J.Deserialize<List<Dictionary<string, object>>>(Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(MadeFile), null, System.Security.Cryptography.DataProtectionScope.CurrentUser))) ?? new List<Dictionary<string, object>>(); }
+            try { return J.Deserialize<List<Dictionary<string, object>>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(MadeFile), null, DataProtectionScope.CurrentUser))) ?? new List<Dictionary<string, object>>(); }
             catch { return new List<Dictionary<string, object>>(); }
         }
         public static void SaveMade(List<Dictionary<string, object>> list)
         {
-            try { File.WriteAllBytes(MadeFile, System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(J.Serialize(list)), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)); } catch { }
+            try { File.WriteAllBytes(MadeFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(J.Serialize(list)), null, DataProtectionScope.CurrentUser)); } catch { }
         }
         public static Entry FromMade(Dictionary<string, object> x)
         {
@@ -415,7 +415,7 @@ namespace PrileNix
         }
         public static void SavePending(List<Dictionary<string, object>> list)
         {
-            try { File.WriteAllBytes(PendingFile, System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(J.Serialize(list)), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)); } catch { }
+            try { File.WriteAllBytes(PendingFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(J.Serialize(list)), null, DataProtectionScope.CurrentUser)); } catch { }
         }
 
         // 이 PC 에서 마지막으로 쓴 항목 — 사이트별로 따로 기억해요.

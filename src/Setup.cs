@@ -26,7 +26,7 @@ internal static class Setup {
         SetAutoStart(true);
         Shortcut(Lnk(Environment.SpecialFolder.DesktopDirectory));
         Shortcut(Lnk(Environment.SpecialFolder.Programs));
-        using(var k=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(UNINST)) {
+        using(var k=Registry.CurrentUser.CreateSubKey(UNINST)) {
             k.SetValue("DisplayName","PRISAVIO Pass");
             k.SetValue("DisplayVersion","1.8");
             k.SetValue("Publisher","PRISAVIO");
@@ -62,14 +62,14 @@ internal static class Setup {
             var manifest=Path.Combine(Program.Dir,HostName+".json");
             File.WriteAllText(manifest,"{\"name\":\""+HostName+"\",\"description\":\"PRISAVIO Pass\",\"path\":\""+Program.Exe.Replace("\\","\\\\")+"\",\"type\":\"stdio\",\"allowed_origins\":[\"chrome-extension://"+ExtId+"/\"]}",new UTF8Encoding(false));
             foreach(var b in new[]{"Software\\Google\\Chrome","Software\\Microsoft\\Edge","Software\\Naver\\Whale","Software\\BraveSoftware\\Brave-Browser"}) {
-                using(var k=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(b+"\\NativeMessagingHosts\\"+HostName)) k.SetValue(string.Empty,manifest);
+                using(var k=Registry.CurrentUser.CreateSubKey(b+"\\NativeMessagingHosts\\"+HostName)) k.SetValue(string.Empty,manifest);
             }
         } catch (Exception ex) { Program.Log("확장 등록 실패: "+ex.Message); }
     }
 
-    public static bool AutoStart() { using(var k=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RUN)) return k!=null && k.GetValue("PrileNix")!=null; }
+    public static bool AutoStart() { using(var k=Registry.CurrentUser.OpenSubKey(RUN)) return k!=null && k.GetValue("PrileNix")!=null; }
     public static void SetAutoStart(bool on) {
-        using(var k=Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RUN)) {
+        using(var k=Registry.CurrentUser.CreateSubKey(RUN)) {
             if(on) k.SetValue("PrileNix","\""+Program.Exe+"\" /tray");
             else if(k.GetValue("PrileNix")!=null) k.DeleteValue("PrileNix");
         }
@@ -96,9 +96,9 @@ internal static class Setup {
         try { File.Delete(Lnk(Environment.SpecialFolder.DesktopDirectory)); } catch {}
         try { File.Delete(Lnk(Environment.SpecialFolder.Programs)); } catch {}
         foreach(var b in new[]{"Software\\Google\\Chrome","Software\\Microsoft\\Edge","Software\\Naver\\Whale","Software\\BraveSoftware\\Brave-Browser"}) {
-            try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(b+"\\NativeMessagingHosts\\"+HostName,false); } catch {}
+            try { Registry.CurrentUser.DeleteSubKeyTree(b+"\\NativeMessagingHosts\\"+HostName,false); } catch {}
         }
-        try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(UNINST,false); } catch {}
+        try { Registry.CurrentUser.DeleteSubKeyTree(UNINST,false); } catch {}
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe","/c timeout /t 3 /nobreak >nul & rmdir /s /q \""+Program.Dir+"\""){CreateNoWindow=true,WindowStyle=System.Diagnostics.ProcessWindowStyle.Hidden}); } catch {}
         MessageBox.Show("지웠어요.","PRISAVIO Pass");
     }
