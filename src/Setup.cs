@@ -28,7 +28,7 @@ internal static class Setup {
         Shortcut(Lnk(Environment.SpecialFolder.Programs));
         using(var k=Registry.CurrentUser.CreateSubKey(UNINST)) {
             k.SetValue("DisplayName","PRISAVIO Pass");
-            k.SetValue("DisplayVersion","1.8");
+            k.SetValue("DisplayVersion",Program.VERSION);
             k.SetValue("Publisher","PRISAVIO");
             k.SetValue("DisplayIcon",Program.Exe);
             k.SetValue("InstallLocation",Program.Dir);

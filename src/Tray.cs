@@ -83,7 +83,7 @@ namespace PrileNix
                 }
             }) { IsBackground = true }.Start();
 
-            if (arg == "/updated") ni.ShowBalloonTip(4000, "PRISAVIO Pass", "업데이트됐어요 (1.8)", ToolTipIcon.Info);
+            if (arg == "/updated") ni.ShowBalloonTip(4000, "PRISAVIO Pass", "업데이트됐어요 (" + Program.VERSION + ")", ToolTipIcon.Info);
 
             InitWeb(arg);
         }
@@ -145,7 +145,7 @@ namespace PrileNix
             m.Items.Add(new ToolStripMenuItem("지금 맞추기", null, delegate { SyncSoon(true); }));
             m.Items.Add(new ToolStripMenuItem(Locked ? "잠금 해제…" : "잠그기", null, delegate { if (Locked) ShowMain(); else Lock(); }));
             m.Items.Add(new ToolStripSeparator());
-            List<string> me = Store.VaultNames.Values.Where(n => n != "공용").Distinct().ToList();
+            List<string> me = Store.VaultNames.Values.Where(n => n != Store.Common).Distinct().ToList();
             if (me.Count > 0)
             {
                 var sub = new ToolStripMenuItem("자동 채우기");
@@ -377,7 +377,7 @@ namespace PrileNix
                 { "showpw", Cfg.ShowPw },
                 { "autolock", Cfg.AutoLock },
                 { "autostart", Setup.AutoStart() },
-                { "version", "1.8" }
+                { "version", Program.VERSION }
             };
             if (Store.Snap != null && State == "ok" && !Locked)
             {
@@ -633,7 +633,7 @@ namespace PrileNix
             try
             {
                 string v = Net.Get(Program.DOWNLOADS + "win.txt?t=" + DateTime.UtcNow.Ticks).Trim();
-                if (v != string.Empty && v != "1.8" && IsNewer(v, "1.8"))
+                if (v != string.Empty && v != Program.VERSION && IsNewer(v, Program.VERSION))
                 {
                     newVer = v;
                     Ui(() => ni.ShowBalloonTip(8000, "PRISAVIO Pass", "새 버전 " + v + " 이 있어요. 눌러서 업데이트", ToolTipIcon.Info));
