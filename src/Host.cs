@@ -116,10 +116,10 @@ internal static class Host {
             var host=HostOf(Store.S(m,"host")); var pw=Store.S(m,"password");
             if(host==string.Empty || pw==string.Empty) return Fail;
             var login=new Dictionary<string,object>{{"id",Guid.NewGuid().ToString().ToUpperInvariant()},{"site",host},{"title",Store.S(m,"title")!=string.Empty?Store.S(m,"title"):host},{"username",Store.S(m,"username")},{"password",pw}};
-            var store=Store.Pending();
-            store.RemoveAll(x=>Store.S(x,"site")==host && Store.S(x,"username")==Store.S(login,"username"));
-            store.Add(login);
-            Store.SavePending(store);
+            var pending=Store.Pending();
+            pending.RemoveAll(x=>Store.S(x,"site")==host && Store.S(x,"username")==Store.S(login,"username"));
+            pending.Add(login);
+            Store.SavePending(pending);
             try { Net.PostInbox(Crypt.Seal(Encoding.UTF8.GetBytes(Store.J.Serialize(new Dictionary<string,object>{{"logins",new[]{login}}})))); }
             catch (Exception ex) { Program.Log("새 로그인 올리기 실패 (다음에 다시): "+ex.Message); }
             return Ok();
@@ -127,10 +127,10 @@ internal static class Host {
         case "auto": {
             if(!Cfg.FillOnLoad) return Fail;
             var host=HostOf(Store.S(m,"url"));
-            var all2=items.Where(e=>Host.Matches(e,host) && e.Password!=string.Empty).ToList();
+            var hits=items.Where(e=>Host.Matches(e,host) && e.Password!=string.Empty).ToList();
             string last; Store.LastUsed().TryGetValue(host,out last);
-            var pick=all2.FirstOrDefault(e=>e.Id==last);
-            if(pick==null) { var users=all2.Where(e=>e.Username!=string.Empty).ToList(); pick=users.Count==1?users[0]:(all2.Count==1?all2[0]:null); }
+            var pick=hits.FirstOrDefault(e=>e.Id==last);
+            if(pick==null) { var users=hits.Where(e=>e.Username!=string.Empty).ToList(); pick=users.Count==1?users[0]:(hits.Count==1?hits[0]:null); }
             if(pick==null) return Fail;
             return Ok("item",Json(pick,false));
         }

@@ -59,11 +59,11 @@ namespace PrileNix
             AppDomain.CurrentDomain.UnhandledException += delegate(object s, UnhandledExceptionEventArgs e) { Log("오류: " + e.ExceptionObject); };
             Application.ThreadException += delegate(object s, ThreadExceptionEventArgs e) { Log("오류: " + e.Exception); };
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-            try { Main2(args); }
+            try { Start(args); }
             catch (Exception e) { Log("오류: " + e); MessageBox.Show("PRISAVIO Pass 에 문제가 생겼어요.\n\n" + e.Message, NAME); }
         }
 
-        static void Main2(string[] args)
+        static void Start(string[] args)
         {
             var arg = args.Length > 0 ? args[0].ToLowerInvariant() : "";
             Log("시작 " + VERSION + " " + arg + " · " + Environment.OSVersion);
@@ -342,13 +342,13 @@ namespace PrileNix
                 }
                 // 사본보다 나중에 한 손길만 겹쳐요 — 그리고 맥이 가져간 건 접어요
                 double upd = 0; try { upd = Convert.ToDouble(Snap["updated"]); } catch { }
-                var opsl = Ops(); var n0 = opsl.Count;
+                var ops = Ops(); var n0 = ops.Count;
                 // An op older than the snapshot's "updated" value, less 5 in the same units as
                 // "ts", is treated as already included and pruned. The remaining ops are applied
                 // in stored order.
-                opsl.RemoveAll(o => Convert.ToDouble(o["ts"]) < upd - 5);
-                if (opsl.Count != n0) SaveOps(opsl);
-                foreach (var o in opsl) Apply(list, o);
+                ops.RemoveAll(o => Convert.ToDouble(o["ts"]) < upd - 5);
+                if (ops.Count != n0) SaveOps(ops);
+                foreach (var o in ops) Apply(list, o);
 
                 Items = list;
                 // Me is taken from the snapshot only once, when nothing is configured yet.

@@ -145,11 +145,11 @@ namespace PrileNix
             m.Items.Add(new ToolStripMenuItem("지금 맞추기", null, delegate { SyncSoon(true); }));
             m.Items.Add(new ToolStripMenuItem(Locked ? "잠금 해제…" : "잠그기", null, delegate { if (Locked) ShowMain(); else Lock(); }));
             m.Items.Add(new ToolStripSeparator());
-            List<string> me = Store.VaultNames.Values.Where(n => n != Store.Common).Distinct().ToList();
-            if (me.Count > 0)
+            List<string> names = Store.VaultNames.Values.Where(n => n != Store.Common).Distinct().ToList();
+            if (names.Count > 0)
             {
                 var sub = new ToolStripMenuItem("자동 채우기");
-                foreach (string name in me)
+                foreach (string name in names)
                 {
                     string n = name;
                     sub.DropDownItems.Add(new ToolStripMenuItem(n, null, delegate { SetMe(n); }) { Checked = Store.Me == n });
