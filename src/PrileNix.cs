@@ -406,7 +406,7 @@ namespace PrileNix
         {
             var e = new Entry { Id = S(x, "id"), Vault = S(x, "vault"), Kind = S(x, "kind"),
                 Title = S(x, "title"), Username = S(x, "username"), Password = S(x, "password"), Totp = S(x, "totp"), Notes = S(x, "notes"),
-                Fields = x.ContainsKey("extra") ? x["extra"] : (object)new object[0] };
+                Fields = x.ContainsKey("extra") ? x["extra"] : new object[0] };
             var us = x.ContainsKey("urls") ? x["urls"] as IEnumerable : null;
             if (us == null) us = new object[0];
             foreach (var u in us) if (Convert.ToString(u) != "") e.Urls.Add(Convert.ToString(u));

@@ -46,7 +46,7 @@ namespace PrileNix
             Cfg.Load();
 
             ui = new Control();
-            IntPtr keep = ui.Handle;
+            _ = ui.Handle; // made now, so other threads can post to the UI thread (Ui)
 
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("app.ico")) AppIcon = new Icon(s);
 
@@ -150,10 +150,7 @@ namespace PrileNix
             {
                 var sub = new ToolStripMenuItem("자동 채우기");
                 foreach (string name in names)
-                {
-                    string n = name;
-                    sub.DropDownItems.Add(new ToolStripMenuItem(n, null, delegate { SetMe(n); }) { Checked = Store.Me == n });
-                }
+                    sub.DropDownItems.Add(new ToolStripMenuItem(name, null, delegate { SetMe(name); }) { Checked = Store.Me == name });
                 m.Items.Add(sub);
             }
             m.Items.Add(new ToolStripMenuItem("크롬 확장 설치…", null, delegate { ExtensionGuide(); }));
