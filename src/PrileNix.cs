@@ -112,7 +112,7 @@ namespace PrileNix
         public static string Code = "", Me = "", Etag = "", MainRect = "";
         public static bool FillOnLoad = true;
         public static bool ShowPw = false;
-        private static string F { get { return Path.Combine(Program.Dir, "settings.dat"); } }
+        private static string SettingsFile { get { return Path.Combine(Program.Dir, "settings.dat"); } }
         public static int AutoLock = 0;
         public static string LockFile { get { return Path.Combine(Program.Dir, "locked"); } }
 
@@ -121,7 +121,7 @@ namespace PrileNix
             // A missing or undecryptable file leaves every setting at its default.
             try
             {
-                var pairs = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(F), null, DataProtectionScope.CurrentUser));
+                var pairs = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(SettingsFile), null, DataProtectionScope.CurrentUser));
                 foreach (var ln in pairs.Split('\n'))
                 {
                     // Each line is split at its first '=', so values may contain '='. Lines
@@ -146,7 +146,7 @@ namespace PrileNix
             {
                 Directory.CreateDirectory(Program.Dir);
                 var s = "code=" + Code + "\nme=" + Me + "\netag=" + Etag + "\nmain=" + MainRect + "\nfill=" + (FillOnLoad ? "1" : "0") + "\nshowpw=" + (ShowPw ? "1" : "0") + "\nlock=" + AutoLock + "\n";
-                File.WriteAllBytes(F, ProtectedData.Protect(Encoding.UTF8.GetBytes(s), null, DataProtectionScope.CurrentUser));
+                File.WriteAllBytes(SettingsFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(s), null, DataProtectionScope.CurrentUser));
             }
             catch { }
         }
